@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Interchanger.Windows.Support;
+
+internal sealed record SupportReportDetail(string PublicId, string? Title, string? Category, string? Description,
+    string? WhatHappened, DateTimeOffset CreatedAt, SupportDirection? Direction, string? AppVersion, int Build,
+    string? Channel, string? UserStatus, bool Unread, DateTimeOffset LastActivityAt,
+    IReadOnlyList<SupportMessage> Messages)
+{
+    public string? BodyText => Description ?? WhatHappened;
+    public string DirectionText => Direction is null ? "Not format-specific" : $"{Direction.Source.ToUpperInvariant()} → {Direction.Target.ToUpperInvariant()}";
+}
+
+internal sealed record SupportReadResponse(bool Unread);
+internal sealed record SupportDeleteResponse(bool DeletionScheduled);
+
+internal sealed record SupportDraft(string Summary, string WhatHappened, string Expected, string Steps, string Category,
+    string Source, string Target, string? LinkedBugPublicId = null, SupportConversionContext? Conversion = null);
+
+internal sealed record SupportConversionContext(string AttemptUuid, string? ErrorCode, string? ErrorTextSafe, string? DiagnosticLogPath)
+{
+    internal static SupportConversionContext FromDetails(string attemptUuid, JsonElement? details) => new(
+        attemptUuid,
+        Property(details, "errorCode"),
+        Property(details, "errorTextSafe"),
+        Property(details, "diagnosticLogPath"));
+
+    private static string? Property(JsonElement? details, string key) =>
+        details is { ValueKind: JsonValueKind.Object } element &&
+        element.TryGetProperty(key, out var value) &&
+        value.ValueKind == JsonValueKind.String
+            ? value.GetString()
+            : null;
+}
