@@ -8,9 +8,9 @@ internal sealed record EngineRequestOptions(
     string AudioFolderName,
     string VideoFolderName,
     EngineTrackDataOptions TrackData) {
-    internal IReadOnlyDictionary<string, string> MediaPathOverrides { get; init; } = new Dictionary<string, string>();
+    internal IReadOnlyDictionary<string, string> MediaPathOverrides { get; set; } = new Dictionary<string, string>();
 
-    internal bool PluginConversion { get; init; } = true;
+    internal bool PluginConversion { get; set; } = true;
 
     internal Dictionary<string, object> Payload => new() {
         ["copyMedia"] = CopyMedia,

@@ -4,18 +4,8 @@ using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics.Tracing;
 using System.Collections.Concurrent;
 using System.Text.Encodings.Web;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media.Animation;
-using System.Windows.Markup;
-using System.Windows.Automation;
-using System.Windows.Automation.Peers;
-using System.Windows.Interop;
-using System.Windows.Media.Converters;
 using System.Text.Json;
 using System.Net.Http;
-using Microsoft.Win32;
 
 namespace Interchanger.Windows
 {
@@ -28,7 +18,7 @@ namespace Interchanger.Windows
     {
         internal IReadOnlyCollection<string> ExcludedTrackIDs { get; init; } = Array.Empty<string>();
         internal bool ClipsAndMedia { get; init; } = true;
-        internal bool UnusedPoolItems { get; init; }
+        internal bool UnusedPoolItems { get; set; }
         internal bool ClipGain { get; init; } = true;
         internal bool ClipMute { get; init; } = true;
         internal bool FadeSettings { get; init; } = true;
@@ -45,11 +35,11 @@ namespace Interchanger.Windows
         internal bool TrackNotes { get; init; } = true;
         internal bool SoloState { get; init; } = true;
         internal bool SoloSafe { get; init; } = true;
-        internal bool SkipHiddenTracks { get; init; }
-        internal bool SkipInactiveTracks { get; init; }
+        internal bool SkipHiddenTracks { get; set; }
+        internal bool SkipInactiveTracks { get; set; }
         internal bool SkipMutedTracks { get; init; }
         internal bool MonoCenterLFEParentSend { get; init; }
-        internal bool BusColorsFromInput { get; init; } = true;
+        internal bool BusColorsFromInput { get; set; } = true;
         internal bool HardwareOutputBuses { get; init; } = true;
         internal bool Playlists { get; init; } = true;
         internal bool PlaylistsFromLanes { get; init; } = true;
@@ -58,8 +48,8 @@ namespace Interchanger.Windows
         internal bool TrackMarkers { get; init; } = true;
         internal bool TempoMapAndTimeSignature { get; init; } = true;
         internal bool RoutingFolderNesting { get; init; } = true;
-        internal bool TrimOverlappingClips { get; init; }
-        internal bool CreateExtraTracksForOverlappingClips { get; init; }
+        internal bool TrimOverlappingClips { get; set; }
+        internal bool CreateExtraTracksForOverlappingClips { get; set; }
         internal Dictionary<string, object?> Payload => new Dictionary<string, object?>
         {
             ["excludedTrackIDs"] = ExcludedTrackIDs,

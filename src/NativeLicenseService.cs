@@ -8,3 +8,11 @@ internal sealed record NativeLicenseResult(NativeLicenseState State, bool Servic
 internal sealed record NativeBrokerBootstrap(
     [property: JsonPropertyName("sessionID")] string SessionID,
     [property: JsonPropertyName("brokerPublicKey")] string BrokerPublicKey);
+
+internal enum NativeLicenseState
+{
+    Trial,
+    Paid,
+    Unavailable,
+    Locked
+}

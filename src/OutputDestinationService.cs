@@ -3,6 +3,13 @@ using System.Text.Json;
 
 namespace Interchanger.Windows;
 
+internal enum WindowsOutputMode
+{
+    Link,
+    Standalone,
+    ConvertTo
+}
+
 internal sealed record OutputPreferences(
     WindowsOutputMode Mode,
     bool LinkSaveInSourceFolder,

@@ -1,9 +1,9 @@
 namespace Interchanger.Windows;
 
 internal sealed record PersistedControlInventoryEntry(
-    string StableKey,
-    string Applicability,
-    string WpfOwner,
-    string JsonOwner,
-    IReadOnlyList<string> ProtocolFields,
-    IReadOnlyList<string> EngineSemanticOwners);
+    string Key,
+    string Targets,
+    string WpfProperty,
+    string PersistenceModel,
+    IReadOnlyList<string> ProtocolKeys,
+    IReadOnlyList<string> SemanticTransportReferences);

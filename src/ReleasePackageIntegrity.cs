@@ -155,6 +155,25 @@ internal static partial class ReleasePackageIntegrity
         return normalized;
     }
 
+    // The PE machine of a package file: "0x8664" for x64, "managed-il" for an IL-only image.
+    private static string? ReadPEKind(Stream stream)
+    {
+        stream.Position = 0;
+        try
+        {
+            using var reader = new System.Reflection.PortableExecutable.PEReader(
+                stream, System.Reflection.PortableExecutable.PEStreamOptions.LeaveOpen);
+            var headers = reader.PEHeaders;
+            return headers.CorHeader?.Flags.HasFlag(System.Reflection.PortableExecutable.CorFlags.ILOnly) == true
+                ? "managed-il"
+                : $"0x{(ushort)headers.CoffHeader.Machine:x4}";
+        }
+        catch (BadImageFormatException)
+        {
+            return null;
+        }
+    }
+
     private sealed record PackageManifest(
         int SchemaVersion,
         string Product,

@@ -35,3 +35,9 @@ internal sealed record SupportConversionContext(string AttemptUuid, string? Erro
             ? value.GetString()
             : null;
 }
+
+internal sealed record SupportToken(string Token, string Scope, string IdentityId, DateTimeOffset ExpiresAt);
+
+internal sealed record SupportDirection(string Source, string Target);
+
+internal sealed record SupportMessage(string Author, string Body, DateTimeOffset CreatedAt);
