@@ -9,7 +9,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using Interchanger.Support;
+using Interchanger.Windows.Support;
 
 namespace Interchanger.Windows;
 

@@ -113,3 +113,19 @@ public sealed class SupportServiceTests(ServiceFixture service) : IDisposable
         public void Report(SupportUploadProgress value) => report(value);
     }
 }
+
+public sealed class SupportDraftTests
+{
+    [Fact]
+    public void AFailedConversionsReportCarriesTheEngineErrorAndItsLog()
+    {
+        var details = System.Text.Json.JsonDocument.Parse(
+            """{"errorCode":"sessionUnreadable","errorTextSafe":"The session is not in REAPER's text form.","diagnosticLogPath":"/tmp/engine.log"}""").RootElement;
+        var context = SupportConversionContext.FromDetails("attempt-1", details);
+        var draft = SupportDraft.ForConversionFailure(context, "rpp", "ptx", "shown failure");
+        Assert.Equal("RPP → PTX conversion failed (sessionUnreadable)", draft.Summary);
+        Assert.Equal("The session is not in REAPER's text form.", draft.WhatHappened);
+        Assert.Equal(("rpp", "ptx", "/tmp/engine.log"), (draft.Source, draft.Target, draft.Conversion!.DiagnosticLogPath));
+        Assert.Equal("shown failure", SupportDraft.ForConversionFailure(null, "rpp", "ptx", "shown failure").WhatHappened);
+    }
+}

@@ -18,7 +18,16 @@ internal sealed record SupportReadResponse(bool Unread);
 internal sealed record SupportDeleteResponse(bool DeletionScheduled);
 
 internal sealed record SupportDraft(string Summary, string WhatHappened, string Expected, string Steps, string Category,
-    string Source, string Target, string? LinkedBugPublicId = null, SupportConversionContext? Conversion = null);
+    string Source, string Target, string? LinkedBugPublicId = null, SupportConversionContext? Conversion = null)
+{
+    /// <summary>The report of a failed conversion, pre-filled from what the engine said.</summary>
+    internal static SupportDraft ForConversionFailure(SupportConversionContext? context, string source, string target, string failureText) => new(
+        $"{source.ToUpperInvariant()} → {target.ToUpperInvariant()} conversion failed" + (context?.ErrorCode is { } code ? $" ({code})" : ""),
+        context?.ErrorTextSafe ?? failureText,
+        "The session converts.",
+        $"Convert a {source.ToUpperInvariant()} session to {target.ToUpperInvariant()}.",
+        "conversion", source, target, null, context);
+}
 
 internal sealed record SupportConversionContext(string AttemptUuid, string? ErrorCode, string? ErrorTextSafe, string? DiagnosticLogPath)
 {
