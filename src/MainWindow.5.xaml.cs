@@ -160,6 +160,7 @@ public partial class MainWindow
         NoTrackDataText.Text = "Choose a session to see its track data options.";
         AutomaticInfoText.TextWrapping = TextWrapping.Wrap;
         AutomaticInfoText.MaxWidth = 420;
+        TrackSelectorControl.Height = 320;
         ((Button)ExternalUpdatesPanel.Children[1]).Content = "Check Now";
         ((Button)((Panel)((Border)PreferencesPopup.Child).Child).Children[^1]).Content = "Restore Defaults";
         ((Button)PluginConversionSection.Children[1]).Content = "Plug-ins in this session…";
@@ -408,21 +409,7 @@ public partial class MainWindow
         MediaFolderPreferenceStore.Save(mediaFolderPreferences);
         updatePreferences = UpdatePreferences.Defaults;
         UpdatePreferenceStore.Save(updatePreferences);
-        updatingPersistentPreferences = true;
-        try
-        {
-            PopupPtAudioBox.Text = mediaFolderPreferences.PtAudio;
-            PopupPtVideoBox.Text = mediaFolderPreferences.PtVideo;
-            PopupReaperAudioBox.Text = mediaFolderPreferences.ReaperAudio;
-            PopupReaperVideoBox.Text = mediaFolderPreferences.ReaperVideo;
-            PopupSteinbergAudioBox.Text = mediaFolderPreferences.SteinbergAudio;
-            PopupSteinbergVideoBox.Text = mediaFolderPreferences.SteinbergVideo;
-            CheckUpdatesAutomaticallyBox.IsChecked = updatePreferences.CheckAutomatically;
-        }
-        finally
-        {
-            updatingPersistentPreferences = false;
-        }
+        ShowPreferenceValues();
         RefreshOutputPresentation();
         ScheduleTargetPreflight();
     }
@@ -459,6 +446,7 @@ public partial class MainWindow
         if (selected)
         {
             _ = RunReadOnlyOperationAsync("inspect", analysisHud: true);
+            ScheduleTargetPreflight();
         }
         else if (File.Exists(path))
         {

@@ -598,6 +598,17 @@ public partial class MainWindow : Window
             PreferencesPopup.IsOpen = false;
             return;
         }
+        ShowPreferenceValues();
+        if (sender is RadioButton)
+        {
+            ShowSettingsOrFilters(PreferencesPopup);
+            return;
+        }
+        PreferencesPopup.IsOpen = true;
+    }
+
+    private void ShowPreferenceValues()
+    {
         bool previousUpdatingState = updatingPersistentPreferences;
         updatingPersistentPreferences = true;
         try
@@ -614,12 +625,6 @@ public partial class MainWindow : Window
         {
             updatingPersistentPreferences = previousUpdatingState;
         }
-        if (sender is RadioButton)
-        {
-            ShowSettingsOrFilters(PreferencesPopup);
-            return;
-        }
-        PreferencesPopup.IsOpen = true;
     }
 
     // Drop keyboard focus after a pointer click so no focus ring lingers.

@@ -129,6 +129,20 @@ public sealed class EngineProtocolTests : IDisposable
     }
 
     [Fact]
+    public async Task AFailedConversionCarriesTheEngineErrorAndItsLog()
+    {
+        var broken = Path.Combine(root, "Broken.ptx");
+        File.WriteAllText(broken, "not a session");
+        var result = await client.ConvertAsync(broken, Path.Combine(root, "out", "Broken.rpp"), Options(), null, CancellationToken.None);
+        Assert.Equal("failed", result.Status);
+        Assert.Equal("The session is not in REAPER's text form.", result.DisplayText);
+        Assert.Null(WindowsPresentationPlan.CompletedOutputPath(Path.Combine(root, "out", "Broken.rpp"), result));
+        var context = Interchanger.Windows.Support.SupportConversionContext.FromDetails("attempt", result.Details);
+        Assert.Equal("sessionUnreadable", context.ErrorCode);
+        Assert.True(File.Exists(context.DiagnosticLogPath));
+    }
+
+    [Fact]
     public async Task RelinkPreviewFindsAMovedFileInASearchFolder()
     {
         var moved = Path.Combine(root, "Elsewhere", "deep");
