@@ -111,6 +111,8 @@ public partial class MainWindow
     private void ApplyControlTextAndDefaults()
     {
         Title = windowBaseTitle;
+        SetResourceReference(BackgroundProperty, "WindowBrush");
+        SetResourceReference(ForegroundProperty, "TextBrush");
         Width = 788;
         Height = 720;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -208,13 +210,11 @@ public partial class MainWindow
         {
             box.Content = text;
         }
-        var defaults = new EngineTrackDataOptions().Payload;
         foreach (var (entry, box) in PersistedBoxes())
         {
-            var protocol = entry.ProtocolKeys[0];
-            var fallback = protocol == "pluginConversion"
-                || protocol.StartsWith("trackData.", StringComparison.Ordinal) && defaults[protocol["trackData.".Length..]] is true;
-            box.IsChecked = conversionPreferences.FilterOptions.TryGetValue(entry.Key, out var stored) ? stored : fallback;
+            box.IsChecked = conversionPreferences.FilterOptions.TryGetValue(entry.Key, out var stored)
+                ? stored
+                : WindowsPresentationPlan.FilterOptionDefault(entry);
             box.Checked += PersistedBox_Changed;
             box.Unchecked += PersistedBox_Changed;
         }

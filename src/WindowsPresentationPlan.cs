@@ -40,6 +40,14 @@ internal static class WindowsPresentationPlan
         return new WindowDimensions(width, Math.Min(640, width), Math.Min(600, workAreaHeight));
     }
 
+    // A filter box's default: plug-in conversion on, track data as EngineTrackDataOptions has it.
+    internal static bool FilterOptionDefault(PersistedControlInventoryEntry entry)
+    {
+        var protocol = entry.ProtocolKeys[0];
+        return protocol == "pluginConversion" || protocol.StartsWith("trackData.", StringComparison.Ordinal) &&
+            new EngineTrackDataOptions().Payload.GetValueOrDefault(protocol["trackData.".Length..]) is true;
+    }
+
     internal static string FormatName(string extension) => extension.ToLowerInvariant() switch
     {
         "ptx" => "Pro Tools",

@@ -52,4 +52,18 @@ public sealed class PresentationPlanTests
         Assert.Equal("1 track · 3 audio clips · 0 MIDI clips · 2 media files", WindowsPresentationPlan.FormatSessionInfo(details, false));
         Assert.Equal("REAPER session · 48 kHz", WindowsPresentationPlan.FormatSourceIdentity(details, "rpp"));
     }
+
+    [Fact]
+    public void FilterBoxesDefaultToTheEngineTrackDataDefaults()
+    {
+        var defaults = PersistenceInventory.Entries
+            .Where(entry => entry.PersistenceModel == "ConversionPreferences.FilterOptions")
+            .ToDictionary(entry => entry.Key, WindowsPresentationPlan.FilterOptionDefault);
+        Assert.True(defaults["all.pluginConversion"]);
+        Assert.True(defaults["ptx.clipGain"]);
+        Assert.True(defaults["steinberg.sends"]);
+        Assert.False(defaults["all.unusedPoolItems"]);
+        Assert.False(defaults["ptx.skipHidden"]);
+        Assert.False(defaults["steinberg.versionsWithLanesToTracks"]);
+    }
 }

@@ -27,7 +27,6 @@ internal sealed class SupportView : UserControl
     private readonly List<SupportLocalAttachment> attachments = [];
     private SupportConversionContext? conversion;
     private string? reportsCursor, issuesCursor;
-    private bool loading;
 
     internal event Action<int>? UnreadCountChanged;
 
@@ -170,7 +169,7 @@ internal sealed class SupportView : UserControl
             report = report with { Unread = false };
             var index = reports.FindIndex(item => item.PublicId == publicId);
             if (index >= 0) reports[index] = reports[index] with { Unread = false };
-            UnreadCountChanged?.Invoke(reports.Count(item => item.Unread));
+            RefreshReports();
         }
         ShowComposer(false);
         detail.Children.Clear();
@@ -281,8 +280,6 @@ internal sealed class SupportView : UserControl
     // Support failures show in the view; they never reach the app.
     private async Task RunAsync(Func<Task> action)
     {
-        if (loading) return;
-        loading = true;
         send.IsEnabled = false;
         try
         {
@@ -295,7 +292,6 @@ internal sealed class SupportView : UserControl
         }
         finally
         {
-            loading = false;
             send.IsEnabled = true;
         }
     }
