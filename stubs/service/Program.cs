@@ -1,9 +1,9 @@
 // Stand-in for Interchanger's online service, which is not part of this repository. It serves, on
-// 127.0.0.1 only, the latest-version row that the update check asks for (from service-data/) and the
+// 127.0.0.1 only, the latest-version row that the update check asks for (from service-data.json) and the
 // support API that SupportClient calls, keeping reports in memory. A reply can be posted to a report
 // (POST /functions/v1/support/reports/{id}/replies {"body": "..."}), which marks it unread.
 //
-// Usage: Interchanger.Service --port 5080 [--anon-key KEY] [--data DIR]
+// Usage: Interchanger.Service --port 5080 [--anon-key KEY] [--data FILE]
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -14,9 +14,9 @@ string Argument(string name, string fallback) =>
 
 var port = int.Parse(Argument("--port", "5080"));
 var anonKey = Argument("--anon-key", "interchanger-public-anon-key");
-var data = Argument("--data", Path.Combine(AppContext.BaseDirectory, "service-data"));
+var data = JsonNode.Parse(File.ReadAllText(Argument("--data", Path.Combine(AppContext.BaseDirectory, "service-data.json"))))!;
 var baseURL = $"http://127.0.0.1:{port}";
-var knownIssues = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "known-issues.json")))!.AsArray();
+var knownIssues = data["knownIssues"]!.AsArray();
 var reports = new List<JsonObject>();
 var owners = new Dictionary<string, string>();
 var uploads = new Dictionary<string, byte[]>();
@@ -43,7 +43,7 @@ while (true)
     if (request.Headers["apikey"] != anonKey) return (401, Error("Invalid API key"));
     if (request.HttpMethod == "GET" && path == "/rest/v1/app_config")
         return request.QueryString["key"] == "eq.latest_version"
-            ? (200, JsonNode.Parse(File.ReadAllText(Path.Combine(data, "app-config.json")))!)
+            ? (200, data["appConfig"]!.DeepClone())
             : (200, new JsonArray());
     const string support = "/functions/v1/support/";
     if (!path.StartsWith(support, StringComparison.Ordinal)) return (404, Error("Not found"));
