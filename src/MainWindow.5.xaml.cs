@@ -646,7 +646,7 @@ public partial class MainWindow
     {
         var state = TrackSelectorControl.State;
         return state.Roster is null ? null : state.Roster.Rows
-            .Where(row => !state.Committed.Contains(row.Id))
+            .Where(row => !state.Committed.Contains(row.Id) && !state.AutomaticallyExcluded(row.Id))
             .SelectMany(row => row.MediaIDs)
             .ToHashSet(StringComparer.Ordinal);
     }
