@@ -74,6 +74,10 @@ public sealed class EngineProtocolTests : IDisposable
         Assert.Contains("relinkPreview", capabilities.Operations);
         Assert.True(capabilities.OverlapFor("RPP", "ptx").Extra);
         Assert.False(capabilities.OverlapFor("ptx", "rpp").Trim);
+
+        var missing = Path.Combine(root, "Runtime", "Interchanger.Engine.exe");
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => new EngineProtocolClient(missing).GetCapabilitiesAsync(CancellationToken.None));
+        Assert.Equal("The internal engine is missing. Reinstall Interchanger.", WindowsPresentationPlan.EngineStartupFailure(error, missing));
     }
 
     [Fact]
@@ -165,6 +169,8 @@ public sealed class EngineProtocolTests : IDisposable
         var sessionRows = library.Details!.Value.GetProperty("session").EnumerateArray().ToArray();
         Assert.Equal(["ReaEQ", "Mystery Box"], sessionRows.Select(row => row.GetProperty("name").GetString()));
         Assert.False(sessionRows[0].GetProperty("needsAttention").GetBoolean());
+        var pairIDs = PluginMappingNavigation.PairIDs(sessionRows[0]);
+        Assert.Equal(2, library.Details.Value.GetProperty("mappings").EnumerateArray().Count(row => PluginMappingNavigation.Matches(row, pairIDs)));
 
         var changed = await client.PluginPreferenceAsync("eq.reaeq-eq3", false, "eq", CancellationToken.None);
         Assert.All(changed.Details!.Value.GetProperty("mappings").EnumerateArray().Where(row => row.GetProperty("groupID").GetString() == "eq"),
