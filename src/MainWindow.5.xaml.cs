@@ -74,7 +74,7 @@ public partial class MainWindow
         pluginLibraryView.SessionBadgeChanged += (count, attention) =>
         {
             SessionPluginsBadgeText.Text = "Plug-ins in this session" + (count > 0 ? $"  {count}" : "");
-            SessionPluginsBadge.SetResourceReference(Border.BackgroundProperty, attention ? "WarningBrush" : "WindowBrush");
+            ShowBadge(SessionPluginsBadge, attention);
         };
         TrackSelectorControl.SelectionChanged += () =>
         {
@@ -84,7 +84,7 @@ public partial class MainWindow
         SupportControl.UnreadCountChanged += count =>
         {
             SupportBadgeText.Text = "Support" + (count > 0 ? $"  {count}" : "");
-            SupportBadge.SetResourceReference(Border.BackgroundProperty, count > 0 ? "WarningBrush" : "WindowBrush");
+            ShowBadge(SupportBadge, count > 0);
         };
         VersionText.Text = "Version " + DisplayVersion;
         ExternalUpdatesPanel.Visibility = WindowsDistributionChannel.UsesExternalUpdates ? Visibility.Visible : Visibility.Collapsed;
@@ -92,6 +92,12 @@ public partial class MainWindow
         RefreshOutputPresentation();
         RefreshTrackDataAvailability();
         RefreshSourceSections();
+    }
+
+    private static void ShowBadge(Border badge, bool attention)
+    {
+        if (attention) badge.SetResourceReference(Border.BackgroundProperty, "WarningBrush");
+        else badge.ClearValue(Border.BackgroundProperty);
     }
 
     private static string GetDisplayVersion()
@@ -324,7 +330,7 @@ public partial class MainWindow
 
     private void SidebarFilters_Click(object sender, RoutedEventArgs e) => ShowSettingsOrFilters(FilterPopup);
 
-    private void MainTab_Changed(object sender, RoutedEventArgs e) => ShowMainPage(support: SupportTabButton.IsChecked == true);
+    private void MainTab_Changed(object sender, RoutedEventArgs e) => ShowMainPage(support: ReferenceEquals(sender, SupportTabButton));
 
     private async void PluginSection_Click(object sender, RoutedEventArgs e)
     {
