@@ -206,22 +206,17 @@ internal sealed class EngineProtocolClient
                     NativeLicenseBridge.SignJobContext(System.Text.Encoding.UTF8.GetString(draft))), firstFrame.Token);
             input.Close();
             return await ReadResultAsync(process.StandardOutput.BaseStream, progress, firstFrame, cancellation)
-                ?? throw new InvalidOperationException(EndedWithoutResult(process, await TailAsync(draining, errorTail)));
+                ?? throw new InvalidOperationException(EndedWithoutResult(await TailAsync(draining, errorTail)));
         }
         catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)
         {
-            Kill(process);
             throw new EngineConnectionTimeoutException(ResponseTimeout);
-        }
-        catch (OperationCanceledException)
-        {
-            Kill(process);
-            throw;
         }
         catch (IOException error)
         {
+            // Kill before reading the tail, so that the error stream ends.
             Kill(process);
-            throw new InvalidOperationException(EndedWithoutResult(process, await TailAsync(draining, errorTail)), error);
+            throw new InvalidOperationException(EndedWithoutResult(await TailAsync(draining, errorTail)), error);
         }
         finally
         {
@@ -315,7 +310,7 @@ internal sealed class EngineProtocolClient
         return tail.ToString().Trim();
     }
 
-    private static string EndedWithoutResult(System.Diagnostics.Process process, string tail) =>
+    private static string EndedWithoutResult(string tail) =>
         "The internal engine ended without a result." + (tail.Length > 0 ? " " + tail : string.Empty);
 
     private static void Kill(System.Diagnostics.Process process)

@@ -16,6 +16,7 @@ namespace Interchanger.Windows;
 public partial class MainWindow
 {
     private const uint DefaultToNearest = 2;
+    private const string EmptyInputHint = "Drop a session here, type its path or choose Browse.";
 
     private enum TrackDataPanelKind
     {
@@ -152,7 +153,7 @@ public partial class MainWindow
         StatusBox.TextWrapping = ConversionIntroText.TextWrapping = TrialScopeNote.TextWrapping = TextWrapping.Wrap;
         SharedHeader.Margin = new Thickness(20, 12, 20, 4);
         ConversionIntroText.Text = "Convert a Pro Tools, REAPER, Cubase or Nuendo session for another DAW.";
-        SourceFileNameText.Text = "Drop a session here, type its path or choose Browse.";
+        SourceFileNameText.Text = EmptyInputHint;
         InputBrowseButton.Content = "Browse…";
         ClearInputButton.Content = "Clear";
         RelinkButton.Content = "Relink…";
@@ -301,7 +302,6 @@ public partial class MainWindow
             auxiliaryPopup.Child = card;
         }
         if (auxiliaryPage is not null) PageHost.Children.Remove(auxiliaryPage);
-        if (pluginLibraryView is not null) PageHost.Children.Remove(pluginLibraryView);
         auxiliaryPopup = null;
         auxiliaryPage = null;
         if (!PageHost.Children.Contains(ConversionView)) PageHost.Children.Add(ConversionView);
@@ -349,10 +349,7 @@ public partial class MainWindow
         RestoreAuxiliaryPage();
         CloseTransientPopups();
         HideAnalysisHud();
-        showingPluginLibrary = true;
-        PageHost.Children.Remove(ConversionView);
-        PageHost.Children.Remove(SupportPage);
-        PageHost.Children.Add(pluginLibraryView);
+        ShowAuxiliaryPage(pluginLibraryView);
         SizeToContent = SizeToContent.Manual;
         Width = Math.Min(CurrentWorkArea().Width, Math.Max(1100, ActualWidth));
         Height = Math.Min(CurrentWorkArea().Height, Math.Max(650, ActualHeight));
@@ -441,8 +438,8 @@ public partial class MainWindow
         HideAnalysisHud();
         TrackSelectorControl.PrepareSource(path);
         var selected = IsSupportedSessionPath(path);
-        SourceFileNameText.Text = selected ? Path.GetFileName(path) : "Drop a session here, type its path or choose Browse.";
-        SourceKindText.Text = selected ? WindowsPresentationPlan.FormatName(SourceExtension) + " session" : "";
+        SourceFileNameText.Text = selected ? Path.GetFileName(path) : EmptyInputHint;
+        SourceKindText.Text = selected ? WindowsPresentationPlan.FormatSourceIdentity(null, SourceExtension) : "";
         SourceSummaryText.Text = "";
         UpdateSessionWindowTitle();
         RefreshTargets(preserveSelections: false);

@@ -98,10 +98,9 @@ internal sealed class SupportClient
     /// <summary>Moves the reports made as a guest to the licensed identity; only with a support token.</summary>
     internal async Task<bool> LinkGuestHistoryIfPaidAsync(CancellationToken cancellation)
     {
-        var guest = System.IO.Path.Combine(storageDirectory, "support-guest-id");
-        if (await tokenProvider() is null || !System.IO.File.Exists(guest)) return false;
+        if (await tokenProvider() is null || !System.IO.File.Exists(GuestIdPath)) return false;
         await SendAsync<object>(System.Net.Http.HttpMethod.Post, "link-guest",
-            new { GuestId = System.IO.File.ReadAllText(guest).Trim() }, cancellation);
+            new { GuestId = System.IO.File.ReadAllText(GuestIdPath).Trim() }, cancellation);
         return true;
     }
 
@@ -130,13 +129,14 @@ internal sealed class SupportClient
     private static string Cursor(string? cursor) =>
         string.IsNullOrEmpty(cursor) ? "" : "?cursor=" + Uri.EscapeDataString(cursor);
 
+    private string GuestIdPath => System.IO.Path.Combine(storageDirectory, "support-guest-id");
+
     private string GuestId()
     {
-        var path = System.IO.Path.Combine(storageDirectory, "support-guest-id");
-        if (System.IO.File.Exists(path)) return System.IO.File.ReadAllText(path).Trim();
+        if (System.IO.File.Exists(GuestIdPath)) return System.IO.File.ReadAllText(GuestIdPath).Trim();
         System.IO.Directory.CreateDirectory(storageDirectory);
         var id = Guid.NewGuid().ToString();
-        System.IO.File.WriteAllText(path, id);
+        System.IO.File.WriteAllText(GuestIdPath, id);
         return id;
     }
 
