@@ -66,10 +66,9 @@ public partial class MainWindow
         ApplyControlTextAndDefaults();
         pluginLibraryView = new PluginLibraryView(() => new EngineProtocolClient(EnginePath()),
             ScheduleTargetPreflight, () => SelectedTargetKey);
-        pluginLibraryView.MappingsRequested += async pairIDs =>
+        pluginLibraryView.MappingsRequested += pairIDs =>
         {
             SidebarMappingsButton.IsChecked = true;
-            await ShowPluginSectionAsync("Mappings");
             pluginLibraryView.ShowMappings(pairIDs);
         };
         pluginLibraryView.SessionBadgeChanged += (count, attention) =>
@@ -154,10 +153,12 @@ public partial class MainWindow
         SharedHeader.Margin = new Thickness(20, 12, 20, 4);
         ConversionIntroText.Text = "Convert a Pro Tools, REAPER, Cubase or Nuendo session for another DAW.";
         SourceFileNameText.Text = EmptyInputHint;
+        PreferencesButton.Content = "Preferences…";
         InputBrowseButton.Content = "Browse…";
         ClearInputButton.Content = "Clear";
         RelinkButton.Content = "Relink…";
         InspectButton.Content = "Inspect";
+        PreflightEmptyPluginText.Text = "This session has no plug-ins.";
         FilterButton.Content = "Filters…";
         TrackDataButton.Content = "Track Data…";
         FiltersHeading.Text = "Filters";
@@ -287,6 +288,7 @@ public partial class MainWindow
 
     private void ShowAuxiliaryPage(UIElement page)
     {
+        ConversionTabButton.IsChecked = SupportTabButton.IsChecked = false;
         auxiliaryPage = page;
         showingPluginLibrary = true;
         PageHost.Children.Remove(ConversionView);
@@ -445,6 +447,7 @@ public partial class MainWindow
         RefreshTargets(preserveSelections: false);
         RefreshOutputPresentation();
         RefreshTrackDataAvailability();
+        TrackSelectorControl.State.SetAutomaticFilters(SkipHiddenChecked, PtxSkipInactiveBox.IsChecked == true, false);
         RefreshSourceSections();
         if (selected)
         {

@@ -355,6 +355,10 @@ public partial class MainWindow
         trackDataCard.PreviewKeyDown += Popup_PreviewKeyDown;
         TrackDataPopup.PlacementTarget = TrackDataButton;
         TrackDataPopup.Child = trackDataCard;
+        foreach (var card in new[] { preferencesCard, inputCard, automaticInfoCard, filterCard, trackDataCard })
+        {
+            card.SetResourceReference(Border.BackgroundProperty, "CardBrush");
+        }
 
         AddChildren(OutputSection,
             LinkModeButton, CopyMediaBox, OutputModeHelpText, OutputModePageHost, OutputPathBox,

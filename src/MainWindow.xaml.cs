@@ -205,6 +205,11 @@ public partial class MainWindow : Window
 
     private void ManageLicense_Click(object sender, RoutedEventArgs e)
     {
+        if (sender is Button && SidebarLicenseButton.IsChecked != true)
+        {
+            SidebarLicenseButton.IsChecked = true;
+            return;
+        }
         if (PageHost == null)
         {
             return;
@@ -234,6 +239,7 @@ public partial class MainWindow : Window
             Content = content,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
+        ConversionTabButton.IsChecked = SupportTabButton.IsChecked = false;
         auxiliaryPage = page;
         showingPluginLibrary = true;
         PageHost.Children.Remove(ConversionView);

@@ -104,7 +104,7 @@ JsonObject Create(JsonObject input, string identity)
 {
     var draft = input["draft"]!.AsObject();
     var id = Guid.NewGuid().ToString();
-    var publicId = "R-" + (1000 + reports.Count + owners.Count);
+    var publicId = "R-" + (1000 + owners.Count);
     var source = (string?)draft["source"];
     var target = (string?)draft["target"];
     var report = new JsonObject
