@@ -298,7 +298,7 @@ internal sealed class EngineProtocolClient
         while (offset < buffer.Length)
         {
             var read = await stream.ReadAsync(buffer.AsMemory(offset), cancellation);
-            if (read == 0) return offset == 0 && buffer.Length > 0 ? false : throw new InvalidDataException("The internal engine sent a truncated frame.");
+            if (read == 0) return offset == 0 ? false : throw new InvalidDataException("The internal engine sent a truncated frame.");
             offset += read;
         }
         return true;

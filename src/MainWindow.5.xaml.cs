@@ -148,6 +148,8 @@ public partial class MainWindow
         AnalysisHudOverlay.SetResourceReference(Panel.BackgroundProperty, "CardBrush");
         AnalysisProgressPanel.Visibility = Visibility.Collapsed;
         AnalysisProgressBar.Height = OperationProgress.Height = 4;
+        PreflightReadyCircle.Width = PreflightReadyCircle.Height = PreflightStatusCircle.Width = PreflightStatusCircle.Height = 12;
+        PreflightReadyCircle.CornerRadius = PreflightStatusCircle.CornerRadius = new CornerRadius(6);
         OperationProgress.Visibility = StatusBox.Visibility = ConversionFailureCard.Visibility = Visibility.Collapsed;
         StatusBox.TextWrapping = ConversionIntroText.TextWrapping = TrialScopeNote.TextWrapping = TextWrapping.Wrap;
         SharedHeader.Margin = new Thickness(20, 12, 20, 4);
@@ -226,7 +228,7 @@ public partial class MainWindow
             box.Checked += PersistedBox_Changed;
             box.Unchecked += PersistedBox_Changed;
         }
-        TrackSelectorControl.State.SetAutomaticFilters(SkipHiddenChecked, PtxSkipInactiveBox.IsChecked == true, false);
+        ApplyAutomaticFilters();
     }
 
     private IEnumerable<(PersistedControlInventoryEntry Entry, CheckBox Box)> PersistedBoxes() =>
@@ -239,12 +241,16 @@ public partial class MainWindow
         ? RppSkipHiddenBox.IsChecked == true
         : PtxSkipHiddenBox.IsChecked == true;
 
+    // The selector hides what the request (MainWindow.3) skips.
+    private void ApplyAutomaticFilters() =>
+        TrackSelectorControl.State.SetAutomaticFilters(SkipHiddenChecked, PtxSkipInactiveBox.IsChecked == true, false);
+
     private void PersistedBox_Changed(object sender, RoutedEventArgs e)
     {
         var options = PersistedBoxes().ToDictionary(item => item.Entry.Key, item => item.Box.IsChecked == true);
         conversionPreferences = conversionPreferences with { FilterOptions = options };
         ConversionPreferenceStore.Save(conversionPreferences);
-        TrackSelectorControl.State.SetAutomaticFilters(SkipHiddenChecked, PtxSkipInactiveBox.IsChecked == true, false);
+        ApplyAutomaticFilters();
         RefreshPluginConversionStatus();
         ScheduleTargetPreflight();
     }
@@ -447,7 +453,7 @@ public partial class MainWindow
         RefreshTargets(preserveSelections: false);
         RefreshOutputPresentation();
         RefreshTrackDataAvailability();
-        TrackSelectorControl.State.SetAutomaticFilters(SkipHiddenChecked, PtxSkipInactiveBox.IsChecked == true, false);
+        ApplyAutomaticFilters();
         RefreshSourceSections();
         if (selected)
         {
@@ -763,8 +769,6 @@ public partial class MainWindow
             : errorCount > 0 ? $"{errorCount} issue{(errorCount == 1 ? "" : "s")} must be resolved first"
             : pending ? "Checking…" : "Not ready";
         PreflightReadyRow.Visibility = hasInspectionResult ? Visibility.Visible : Visibility.Collapsed;
-        PreflightReadyCircle.Width = PreflightReadyCircle.Height = 12;
-        PreflightReadyCircle.CornerRadius = new CornerRadius(6);
         PreflightReadyCircle.SetResourceReference(Border.BackgroundProperty, ready ? "SuccessBrush" : errorCount > 0 ? "ErrorBrush" : "WarningBrush");
         UpdateActionAvailability();
     }
@@ -773,8 +777,6 @@ public partial class MainWindow
     {
         PreflightSummaryText.Text = text;
         PreflightSummaryText.SetResourceReference(TextBlock.ForegroundProperty, warning ? "WarningBrush" : "SecondaryTextBrush");
-        PreflightStatusCircle.Width = PreflightStatusCircle.Height = 12;
-        PreflightStatusCircle.CornerRadius = new CornerRadius(6);
         PreflightStatusCircle.SetResourceReference(Border.BackgroundProperty, warning ? "WarningBrush" : "SuccessBrush");
     }
 

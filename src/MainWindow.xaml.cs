@@ -239,16 +239,7 @@ public partial class MainWindow : Window
             Content = content,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
-        ConversionTabButton.IsChecked = SupportTabButton.IsChecked = false;
-        auxiliaryPage = page;
-        showingPluginLibrary = true;
-        PageHost.Children.Remove(ConversionView);
-        PageHost.Children.Remove(SupportPage);
-        if (pluginLibraryView != null)
-        {
-            PageHost.Children.Remove(pluginLibraryView);
-        }
-        PageHost.Children.Add(page);
+        ShowAuxiliaryPage(page);
         SizeToContent = SizeToContent.Manual;
         Height = Math.Min(CurrentWorkArea().Height, Math.Max(650, ActualHeight));
     }

@@ -166,7 +166,6 @@ internal sealed class SupportView : UserControl
         if (report.Unread)
         {
             await client.MarkReadAsync(publicId, CancellationToken.None);
-            report = report with { Unread = false };
             var index = reports.FindIndex(item => item.PublicId == publicId);
             if (index >= 0) reports[index] = reports[index] with { Unread = false };
             RefreshReports();
