@@ -132,6 +132,7 @@ public partial class MainWindow
             }
             if (operation != "inspect")
             {
+                performedSourceInspect = false; // from here on, a failure is the preflight's
                 if (string.IsNullOrWhiteSpace(targetPath))
                 {
                     PresentPreflightFailure("Choose an output folder in the Output section.");
@@ -159,7 +160,7 @@ public partial class MainWindow
         }
         catch (EngineReportedFailureException failure)
         {
-            if (operation == "inspect" || publishSourceAnalysis)
+            if (performedSourceInspect)
             {
                 sourceInspectionSucceeded = false;
                 hasInspectionResult = true;
@@ -173,7 +174,7 @@ public partial class MainWindow
         }
         catch (Exception)
         {
-            if (operation == "inspect" || publishSourceAnalysis)
+            if (performedSourceInspect)
             {
                 sourceInspectionSucceeded = false;
                 hasInspectionResult = true;

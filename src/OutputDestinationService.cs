@@ -61,7 +61,7 @@ internal static class OutputPreferenceStore
 
     private static OutputPreferences Normalize(OutputPreferences value)
     {
-        return value.Mode is WindowsOutputMode.Link or WindowsOutputMode.ConvertTo
+        return value.Mode is WindowsOutputMode.Link or WindowsOutputMode.Standalone or WindowsOutputMode.ConvertTo
             ? value with
             {
                 LinkCustomDirectory = ExistingDirectoryOrEmpty(value.LinkCustomDirectory),

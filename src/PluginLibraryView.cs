@@ -139,6 +139,7 @@ sealed class PluginLibraryView : UserControl
     private bool ascending = true, loaded, sessionLoaded, changing;
     private bool sessionInventoryKnown, completedSummaryUnavailable;
     private string loadedSource = "", loadedTarget = "", currentSource = "";
+    private string libraryTarget = "";
     private int generation;
     private IReadOnlySet<string>? requestedMappingIDs;
     private CancellationTokenSource? loading;
@@ -227,7 +228,7 @@ sealed class PluginLibraryView : UserControl
         // Reusing a session load for a different activation would present stale data.
         var neededSession = IsSession && (!sessionLoaded || !string.Equals(loadedSource, sourcePath, StringComparison.OrdinalIgnoreCase)
             || loadedTarget != target);
-        if (loaded && !neededSession) { Render(); return; }
+        if (loaded && !neededSession && (IsSession || libraryTarget == target)) { Render(); return; }
         table.ItemsSource = null;
         status.Text = IsSession ? "Reading plug-ins in this session…" : "Reading the plug-in library…";
         try
@@ -243,7 +244,7 @@ sealed class PluginLibraryView : UserControl
             RequireSuccess(result);
             included = ReadArray(result.Details, "included");
             mappings = ReadArray(result.Details, "mappings");
-            loaded = true; Render();
+            loaded = true; libraryTarget = target; Render();
         }
         catch (OperationCanceledException) { }
         catch (Exception error) { if (current == generation) status.Text = error.Message; }
@@ -279,7 +280,7 @@ sealed class PluginLibraryView : UserControl
         token.ThrowIfCancellationRequested();
         RequireSuccess(result);
         included = ReadArray(result.Details, "included");
-        mappings = ReadArray(result.Details, "mappings");
+        mappings = ReadArray(result.Details, "mappings"); libraryTarget = target;
         sessionInventoryKnown = result.Details is { ValueKind: JsonValueKind.Object } details
             && details.TryGetProperty("session", out var field) && field.ValueKind == JsonValueKind.Array;
         session = ReadArray(result.Details, "session");
@@ -423,7 +424,7 @@ sealed class PluginLibraryView : UserControl
     {
         if (!loaded) return;
         var query = search.Text.Trim();
-        var rows = (IsMappings ? mappings : IsSession ? session : included).Where(row => filter != "Off" || !Flag(row, "enabled")).Where(row => query.Length == 0 || (Text(row, "name") + " " + Text(row, "groupName") + " " + Text(row, "manufacturer")).Contains(query, StringComparison.OrdinalIgnoreCase)).Select(row => new LibraryRow(row, IsMappings)).ToArray();
+        var rows = (IsMappings ? mappings : IsSession ? session : included).Where(row => filter switch { "Off" => !Flag(row, "enabled"), "Included" => Flag(row, "enabled"), _ => true }).Where(row => query.Length == 0 || (Text(row, "name") + " " + Text(row, "groupName") + " " + Text(row, "manufacturer")).Contains(query, StringComparison.OrdinalIgnoreCase)).Select(row => new LibraryRow(row, IsMappings)).ToArray();
         status.Text = IsMappings ? $"{mappings.Select(x => Text(x, "id")).Distinct().Count()} included" :
             !IsSession ? $"Included with Interchanger · {included.Length} plug-ins" : $"{session.Length} plug-ins · {session.Count(x => Flag(x, "needsAttention"))} need your attention";
         notice.Text = filter == "Off" ? "Inactive mappings only. Your mappings stay saved." : "The same VST3 plug-in transfers automatically between REAPER and Cubase / Nuendo. No mapping is needed.";

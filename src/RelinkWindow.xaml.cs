@@ -225,7 +225,7 @@ namespace Interchanger.Windows
             var selectedPath = selectedMappings.GetValueOrDefault(item.Identity);
             CandidateList.SelectedItem = item.Candidates.FirstOrDefault(candidate =>
                 string.Equals(candidate.Path, selectedPath, StringComparison.OrdinalIgnoreCase));
-            if (CandidateList.SelectedItem is null && item.Candidates.Count > 0)
+            if (CandidateList.SelectedItem is null && selectedPath is not null && item.Candidates.Count > 0)
                 CandidateList.SelectedIndex = 0;
         }
 

@@ -90,7 +90,7 @@ internal static class SelectorTime
         if (mode == 3)
         {
             var rate = roster.FeetFramesRate ?? roster.FrameRate;
-            var fps = rate is null ? 24.0 : rate.Numerator / (double)rate.Denominator;
+            var fps = rate is { Denominator: > 0 } ? rate.Numerator / (double)rate.Denominator : 24.0;
             var frames = (long)Math.Round(Math.Abs(time) * fps, MidpointRounding.AwayFromZero);
             return $"{(time < 0 ? "−" : "")}{frames / 16}+{frames % 16:00}";
         }

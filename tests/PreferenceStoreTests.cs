@@ -17,8 +17,10 @@ public sealed class PreferenceStoreTests : IDisposable
         Assert.Equal(OutputPreferences.Defaults, OutputPreferenceStore.LoadFromDirectory(directory));
         var stored = new OutputPreferences(WindowsOutputMode.ConvertTo, false, directory, directory, true);
         OutputPreferenceStore.SaveToDirectory(directory, stored);
-        Assert.Equal(stored with { LinkCustomDirectory = Path.GetFullPath(directory), StandaloneParentDirectory = Path.GetFullPath(directory) },
-            OutputPreferenceStore.LoadFromDirectory(directory));
+        var expected = stored with { LinkCustomDirectory = Path.GetFullPath(directory), StandaloneParentDirectory = Path.GetFullPath(directory) };
+        Assert.Equal(expected, OutputPreferenceStore.LoadFromDirectory(directory));
+        OutputPreferenceStore.SaveToDirectory(directory, stored with { Mode = WindowsOutputMode.Standalone });
+        Assert.Equal(expected with { Mode = WindowsOutputMode.Standalone }, OutputPreferenceStore.LoadFromDirectory(directory));
         Break("output-preferences.json");
         Assert.Equal(OutputPreferences.Defaults, OutputPreferenceStore.LoadFromDirectory(directory));
     }
