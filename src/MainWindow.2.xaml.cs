@@ -165,7 +165,7 @@ public partial class MainWindow
                 sourceInspectionSucceeded = false;
                 hasInspectionResult = true;
                 RelinkButton.Visibility = Visibility.Collapsed;
-                SetPrimaryPreflightStatus(performedSourceInspect ? "Inspection failed" : "Preflight failed", true);
+                SetPrimaryPreflightStatus("Inspection failed", true);
                 PresentPreflightFailure(failure.Message);
                 RefreshSourceSections();
             }
