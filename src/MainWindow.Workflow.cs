@@ -241,7 +241,7 @@ public partial class MainWindow
         ? RppSkipHiddenBox.IsChecked == true
         : PtxSkipHiddenBox.IsChecked == true;
 
-    // The selector hides what the request (MainWindow.3) skips.
+    // The selector hides what the request (CurrentRequestOptions) skips.
     private void ApplyAutomaticFilters() =>
         TrackSelectorControl.State.SetAutomaticFilters(SkipHiddenChecked, PtxSkipInactiveBox.IsChecked == true, false);
 
