@@ -355,8 +355,8 @@ public partial class MainWindow : Window
         double footerMeasureWidth = ConversionFooter.ActualWidth > 0
             ? ConversionFooter.ActualWidth
             : Math.Max(1, ActualWidth - 40);
-        ((UIElement)ConversionFooter).Measure(new Size(footerMeasureWidth, double.PositiveInfinity));
-        double footerHeight = Math.Max(0, ((UIElement)ConversionFooter).DesiredSize.Height);
+        ConversionFooter.Measure(new Size(footerMeasureWidth, double.PositiveInfinity));
+        double footerHeight = Math.Max(0, ConversionFooter.DesiredSize.Height);
         Height = Math.Min(workArea.Height, Math.Max(600, conversionContentHeight + footerHeight + frameHeight));
         ConversionViewport.MaxHeight = Math.Max(48, Height - frameHeight - footerHeight);
 

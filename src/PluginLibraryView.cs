@@ -442,7 +442,7 @@ sealed class PluginLibraryView : UserControl
             row.AddRange(IsSession ? children.OrderBy(item => item.NeedsAttention ? 0 : 1) : children);
         }
         table.ItemsSource = row;
-        if (IsMappings && (IReadOnlySet<string>?)requestedMappingIDs is { } requested)
+        if (IsMappings && requestedMappingIDs is { } requested)
         {
             requestedMappingIDs = null;
             var match = row.FirstOrDefault(item => !item.IsHeader && PluginMappingNavigation.Matches(item.Data, requested));

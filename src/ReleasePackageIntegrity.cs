@@ -136,7 +136,7 @@ internal static partial class ReleasePackageIntegrity
             if (info.Length != entry.Bytes)
                 throw new InvalidOperationException($"Package file size mismatch: {path}");
             using var stream = new FileStream(full, FileMode.Open, FileAccess.Read, FileShare.Read);
-            var actualHash = Convert.FromHexString(Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant());
+            var actualHash = SHA256.HashData(stream);
             var expectedHash = Convert.FromHexString(entry.Sha256);
             if (!CryptographicOperations.FixedTimeEquals(actualHash, expectedHash))
                 throw new InvalidOperationException($"Package file hash mismatch: {path}");
