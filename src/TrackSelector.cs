@@ -18,9 +18,8 @@ internal sealed class TrackSelectorTransfer : OrderedChunkTransfer
 {
     internal SourceTrackSelectorRoster Finish(JsonElement? details)
     {
-        JsonElement payload;
-        if (!details.HasValue || details.GetValueOrDefault().ValueKind != JsonValueKind.Object
-            || !details.GetValueOrDefault().TryGetProperty("trackSelector", out payload))
+        if (details is not { ValueKind: JsonValueKind.Object } element
+            || !element.TryGetProperty("trackSelector", out var payload))
         {
             if (received != 0) throw new InvalidDataException("Missing track selector completion.");
             return null;
