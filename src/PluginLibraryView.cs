@@ -428,24 +428,24 @@ sealed class PluginLibraryView : UserControl
         status.Text = IsMappings ? $"{mappings.Select(x => Text(x, "id")).Distinct().Count()} included" :
             !IsSession ? $"Included with Interchanger · {included.Length} plug-ins" : $"{session.Length} plug-ins · {session.Count(x => Flag(x, "needsAttention"))} need your attention";
         notice.Text = filter == "Off" ? "Inactive mappings only. Your mappings stay saved." : "The same VST3 plug-in transfers automatically between REAPER and Cubase / Nuendo. No mapping is needed.";
-        var row = new List<LibraryRow>();
+        var tableRows = new List<LibraryRow>();
         foreach (var group in rows.GroupBy(r => IsMappings ? PluginKey(r.Data) : Text(r.Data, "group")).OrderBy(g => IsSession && g.Any(row => Flag(row.Data, "needsAttention")) ? 0 : 1).ThenBy(g => !IsMappings && g.Key == "Not known yet" ? 1 : 0).ThenBy(g => IsMappings ? g.First().GroupName : g.Key, StringComparer.OrdinalIgnoreCase))
         {
             if (IsSession && seenSessionGroups.Add(group.Key)) expanded.Add(group.Key);
             if (IsMappings && requestedMappingIDs is { } ids && group.Any(row => PluginMappingNavigation.Matches(row.Data, ids))) expanded.Add(group.Key);
             var collapsed = !expanded.Contains(group.Key) && query.Length == 0;
             var first = group.First();
-            row.Add(LibraryRow.Header(group.Key, IsMappings ? first.GroupName : group.Key, first.Manufacturer, group.Count(), !collapsed, IsMappings));
+            tableRows.Add(LibraryRow.Header(group.Key, IsMappings ? first.GroupName : group.Key, first.Manufacturer, group.Count(), !collapsed, IsMappings));
             if (collapsed) continue;
             IEnumerable<LibraryRow> children = group.OrderBy(r => r.SortValue(sort), StringComparer.OrdinalIgnoreCase);
             if (!ascending) children = children.Reverse();
-            row.AddRange(IsSession ? children.OrderBy(item => item.NeedsAttention ? 0 : 1) : children);
+            tableRows.AddRange(IsSession ? children.OrderBy(item => item.NeedsAttention ? 0 : 1) : children);
         }
-        table.ItemsSource = row;
+        table.ItemsSource = tableRows;
         if (IsMappings && requestedMappingIDs is { } requested)
         {
             requestedMappingIDs = null;
-            var match = row.FirstOrDefault(item => !item.IsHeader && PluginMappingNavigation.Matches(item.Data, requested));
+            var match = tableRows.FirstOrDefault(item => !item.IsHeader && PluginMappingNavigation.Matches(item.Data, requested));
             table.SelectedItem = match; if (match is not null) table.ScrollIntoView(match);
         }
     }

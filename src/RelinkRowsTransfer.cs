@@ -16,14 +16,14 @@ internal sealed class RelinkRowsTransfer : OrderedChunkTransfer {
     if (field is not ("missingMedia" or "items") || element.TryGetProperty(field, out _)) {
       throw new InvalidDataException("Invalid relink rows field.");
     }
-    JsonDocument documentBox;
+    JsonDocument document;
     try {
-      documentBox = JsonDocument.Parse(bytes.ToArray());
+      document = JsonDocument.Parse(bytes.ToArray());
     } catch (JsonException ex) {
       throw new InvalidDataException("Invalid relink rows.", ex);
     }
-    using (documentBox) {
-      var rows = documentBox.RootElement;
+    using (document) {
+      var rows = document.RootElement;
       if (rows.ValueKind != JsonValueKind.Array || rows.GetArrayLength() != metadata.GetProperty("rowCount").GetInt32()) {
         throw new InvalidDataException("Invalid relink rows count.");
       }

@@ -58,14 +58,14 @@ internal static class SelectorTime
         if (mode == 0)
         {
             var tick = Tick(roster, time);
-            var msm = roster.Meter.LastOrDefault(m => m.Tick <= tick) ?? roster.Meter.FirstOrDefault() ?? new SelectorMeter(0, 1, 4, 4);
-            var ticksPerBeat = 3_840_000d / Math.Max(1, msm.Denominator);
-            var ticksPerBar = ticksPerBeat * Math.Max(1, msm.Numerator);
-            var inMeasure = tick - msm.Tick;
+            var meter = roster.Meter.LastOrDefault(m => m.Tick <= tick) ?? roster.Meter.FirstOrDefault() ?? new SelectorMeter(0, 1, 4, 4);
+            var ticksPerBeat = 3_840_000d / Math.Max(1, meter.Denominator);
+            var ticksPerBar = ticksPerBeat * Math.Max(1, meter.Numerator);
+            var inMeasure = tick - meter.Tick;
             var barsInside = Math.Floor(inMeasure / ticksPerBar);
             var insideBar = inMeasure - barsInside * ticksPerBar;
             var beat = Math.Floor(insideBar / ticksPerBeat);
-            var bar = msm.Bar + barsInside + roster.BarOffset;
+            var bar = meter.Bar + barsInside + roster.BarOffset;
             var tickInBeat = Math.Floor((insideBar - beat * ticksPerBeat) / 1000d + 1e-6);
             return counter ? $"{bar:000}|{beat + 1:0}|{tickInBeat:000}" : $"{bar:0}|{beat + 1:0}";
         }

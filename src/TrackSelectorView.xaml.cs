@@ -60,7 +60,7 @@ public partial class TrackSelectorView : UserControl
             if (roster is null) return "";
             return SelectorTime.Technical(roster) +
                 "\nStart  " + SelectorTime.Label(roster, 0, 2, true) +
-                "    Length  " + (roster.SessionLength is { } l ? SelectorTime.Duration(l) : "—") +
+                "    Length  " + (roster.SessionLength is { } length ? SelectorTime.Duration(length) : "—") +
                 "\nOffset  " + (roster.StartTimecode < 0 ? "−" : "+") +
                 SelectorTime.Duration(Math.Abs(roster.StartTimecode)) +
                 "    Bar Start  " + (1L + roster.BarOffset) +
